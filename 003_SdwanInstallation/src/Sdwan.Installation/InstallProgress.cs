@@ -1,0 +1,3 @@
+namespace Sdwan.Installation;
+
+public sealed record InstallProgress(int StepIndex, int TotalSteps, string Message, bool IsError = false);

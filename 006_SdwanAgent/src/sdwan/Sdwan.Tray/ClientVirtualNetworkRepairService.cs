@@ -1,0 +1,5 @@
+namespace Sdwan.Tray;
+
+public sealed record ClientVirtualNetworkRepairOutcome(
+    bool Success,
+    string Message);
