@@ -17,10 +17,10 @@ public static class P2pConnectionStrategy
     {
         ArgumentNullException.ThrowIfNull(probe);
 
-        if (mode == TunnelConnectionMode.ServerOnly)
+        if (mode == TunnelConnectionMode.RelayOnly)
         {
             return new P2pConnectionDecision(
-                TunnelTransport.ServerRelay,
+                TunnelTransport.Relay,
                 P2pTunnelState.Disabled,
                 probe.PeerAgentId,
                 "已设置为只走服务器中转。");
@@ -29,16 +29,16 @@ public static class P2pConnectionStrategy
         if (probe.IsSuccess)
         {
             return new P2pConnectionDecision(
-                TunnelTransport.P2p,
+                TunnelTransport.P2P,
                 P2pTunnelState.Connected,
                 probe.PeerAgentId,
                 string.Empty);
         }
 
-        if (mode == TunnelConnectionMode.Auto && serverRelayFallbackEnabled)
+        if (mode == TunnelConnectionMode.AutoPreferP2P && serverRelayFallbackEnabled)
         {
             return new P2pConnectionDecision(
-                TunnelTransport.ServerRelay,
+                TunnelTransport.Relay,
                 P2pTunnelState.Disabled,
                 probe.PeerAgentId,
                 $"P2P 直连失败，已切换服务器中转：{probe.Error}");

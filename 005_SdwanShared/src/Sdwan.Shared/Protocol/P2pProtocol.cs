@@ -20,5 +20,6 @@ public enum P2pTunnelState
     Connecting,
     Connected,
     Failed,
-    RelayFallback
+    RelayFallback,
+    Disabled
 }

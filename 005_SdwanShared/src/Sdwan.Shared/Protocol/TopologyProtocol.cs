@@ -12,7 +12,7 @@ public enum LinkType
 
 public enum LinkState
 {
-    Up,
+    Healthy,
     Degraded,
     Down
 }

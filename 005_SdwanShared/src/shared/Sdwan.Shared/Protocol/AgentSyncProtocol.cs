@@ -1,21 +1,4 @@
-using Sdwan.Shared.Domain;
-
 namespace Sdwan.Shared.Protocol;
-
-public sealed record AgentRegistrationRequest(
-    Guid AgentId,
-    string NodeName,
-    string NodeRegion,
-    string PublicEndpointHost,
-    int PublicEndpointUdpPort,
-    string DesiredConfigVersion,
-    DateTimeOffset ReportedAt,
-    AgentCapability Capabilities,
-    string? P2PEndpointIpv4 = null,
-    string? P2PEndpointIpv6 = null,
-    string? WireGuardPublicKeyBase64 = null,
-    IReadOnlyList<UnderlayLinkSample>? Links = null,
-    P2pCandidateSet? P2P = null);
 
 public sealed record AgentRegistrationResponse(
     Guid AgentId,
