@@ -542,7 +542,7 @@ public static class ServiceCommandBuilder
 
     private static string Quote(string value)
     {
-        return "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
+        return "\"" + value.Replace("\"", "\\\"") + "\"";
     }
 
     private static string QuoteNested(string value)
@@ -552,6 +552,6 @@ public static class ServiceCommandBuilder
 
     private static string EscapePowerShellLiteral(string value)
     {
-        return value.Replace("'", "''", StringComparison.Ordinal);
+        return value.Replace("'", "''");
     }
 }

@@ -1,0 +1,3 @@
+namespace Sdwan.Installation;
+
+public sealed record CommandSpec(string FileName, string Arguments, bool IgnoreFailure = false, bool RequiresElevation = true);
