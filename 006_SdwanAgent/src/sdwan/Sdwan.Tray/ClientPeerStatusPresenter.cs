@@ -7,6 +7,13 @@ public sealed record ClientPeerTreeGroup(
     bool IsExpandedByDefault,
     IReadOnlyList<ClientPeerDisplayRow> Rows);
 
+public sealed record ClientPeerDisplayRow(
+    bool IsOnline,
+    string StatusDisplay,
+    string UserAndVirtualIp,
+    string LastSeenDisplay,
+    string DeviceLabel);
+
 public static class ClientPeerStatusPresenter
 {
     public static TimeSpan OnlineThreshold { get; } = TimeSpan.FromSeconds(60);
