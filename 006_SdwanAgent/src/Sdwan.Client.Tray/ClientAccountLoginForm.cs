@@ -59,8 +59,9 @@ internal sealed class ClientAccountLoginForm : Form
         layout.Controls.Add(_usernameBox, 1, 1);
         layout.Controls.Add(new Label { Text = "密码", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 2);
         layout.Controls.Add(_passwordBox, 1, 2);
-        layout.Controls.Add(new Label { Text = "服务端：" + _options.ControllerBaseUrl, AutoSize = true, ForeColor = SystemColors.GrayText }, 0, 3);
-        layout.SetColumnSpan(layout.GetControlFromPosition(0, 3), 2);
+        var controllerLabel = new Label { Text = "服务端：" + _options.ControllerBaseUrl, AutoSize = true, ForeColor = SystemColors.GrayText };
+        layout.Controls.Add(controllerLabel, 0, 3);
+        layout.SetColumnSpan(controllerLabel, 2);
         layout.Controls.Add(_submitButton, 1, 4);
         Controls.Add(layout);
     }
