@@ -70,7 +70,7 @@ internal sealed class ClientConsoleForm : Form
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
         {
-            status = null;
+            // 无法取得状态时下方显示连接异常。
         }
 
         _peerTree.Nodes.Clear();
