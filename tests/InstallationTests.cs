@@ -63,9 +63,9 @@ public class InstallationTests
         Assert.Equal(Enumerable.Range(1, 13), progress.Items.Select(item => item.StepIndex));
         Assert.All(progress.Items, item => Assert.False(item.IsError));
         Assert.Equal(
-            ["icacls.exe", "sc.exe stop SdwanController", "sc.exe stop SdwanAgent", "sc.exe delete SdwanController", "sc.exe delete SdwanAgent", "powershell.exe",
+            ["icacls.exe", "net.exe stop SdwanController", "net.exe stop SdwanAgent", "sc.exe delete SdwanController", "sc.exe delete SdwanAgent", "powershell.exe",
              "sc.exe create SdwanAgent", "sc.exe description SdwanAgent", "powershell.exe", "powershell.exe", "sc.exe start SdwanAgent", options.TrayExePath],
-            runner.Commands.Select(command => command.FileName == "sc.exe" ? "sc.exe " + string.Join(" ", command.Arguments.Split(' ').Take(2)) : command.FileName));
+            runner.Commands.Select(command => command.FileName is "sc.exe" or "net.exe" ? command.FileName + " " + string.Join(" ", command.Arguments.Split(' ').Take(2)) : command.FileName));
         Assert.False(runner.Commands.Last().RequiresElevation);
         Assert.Equal([options.DesktopShortcutPath, options.StartupShortcutPath], shortcuts.Shortcuts.Select(shortcut => shortcut.ShortcutPath));
         Assert.Equal("--open-login", shortcuts.Shortcuts[0].Arguments);
@@ -97,7 +97,7 @@ public class InstallationTests
         var options = InstallFromPackage();
         var runner = new RecordingRunner(command => command.FileName switch
         {
-            "sc.exe" when command.Arguments.StartsWith("stop") => new ProcessResult(1060, "", "service does not exist"),
+            "net.exe" when command.Arguments.StartsWith("stop") => new ProcessResult(1060, "", "service does not exist"),
             "sc.exe" when command.Arguments.StartsWith("create") => new ProcessResult(5, "[SC] CreateService FAILED 5: Access is denied.\r\n", ""),
             _ => new ProcessResult(0, "", ""),
         });

@@ -21,8 +21,8 @@ public static class ServiceCommandBuilder
 
         return
         [
-            Sc($"stop {options.ControllerServiceName}", ignoreFailure: true),
-            Sc($"stop {options.AgentServiceName}", ignoreFailure: true)
+            new CommandSpec("net.exe", $"stop {options.ControllerServiceName}", IgnoreFailure: true),
+            new CommandSpec("net.exe", $"stop {options.AgentServiceName}", IgnoreFailure: true)
         ];
     }
 
