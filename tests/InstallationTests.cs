@@ -63,7 +63,7 @@ public class InstallationTests
         Assert.Equal(Enumerable.Range(1, 13), progress.Items.Select(item => item.StepIndex));
         Assert.All(progress.Items, item => Assert.False(item.IsError));
         Assert.Equal(
-            ["icacls.exe", "net.exe stop SdwanController", "net.exe stop SdwanAgent", "sc.exe delete SdwanController", "sc.exe delete SdwanAgent", "powershell.exe",
+            ["icacls.exe", "icacls.exe", "net.exe stop SdwanController", "net.exe stop SdwanAgent", "sc.exe delete SdwanController", "sc.exe delete SdwanAgent", "powershell.exe",
              "sc.exe create SdwanAgent", "sc.exe description SdwanAgent", "powershell.exe", "powershell.exe", "sc.exe start SdwanAgent", options.TrayExePath],
             runner.Commands.Select(command => command.FileName is "sc.exe" or "net.exe" ? command.FileName + " " + string.Join(" ", command.Arguments.Split(' ').Take(2)) : command.FileName));
         Assert.False(runner.Commands.Last().RequiresElevation);
@@ -141,7 +141,9 @@ public class InstallationTests
         var options = new InstallationOptions(Path.Combine(TempFolder.Create(), "it's SD WAN"));
 
         Assert.Equal($"create SdwanAgent binPath= \"\\\"{options.AgentExePath}\\\"\" start= auto DisplayName= \"SD-WAN 客户端\"", ServiceCommandBuilder.BuildCreateAgentCommands(options)[0].Arguments);
-        Assert.Equal($"\"{options.InstallDirectory}\" /grant *S-1-5-32-545:(OI)(CI)M /T /C", ServiceCommandBuilder.BuildGrantInstallDirectoryAccessCommands(options)[0].Arguments);
+        Assert.Equal(
+            [$"\"{options.InstallDirectory}\" /grant:r *S-1-5-32-545:(WD) /C", $"\"{Path.Combine(options.InstallDirectory, "sdwan-agent.json")}\" /grant:r *S-1-5-32-545:M /C"],
+            ServiceCommandBuilder.BuildGrantInstallDirectoryAccessCommands(options).Select(command => command.Arguments));
         Assert.Contains("'" + options.InstallDirectory.Replace("'", "''") + "'", ServiceCommandBuilder.BuildInstallDirectoryCleanupCommand(options).Arguments);
     }
 

@@ -67,7 +67,10 @@ public static class ServiceCommandBuilder
         [
             new CommandSpec(
                 "icacls.exe",
-                $"{Quote(options.InstallDirectory)} /grant *S-1-5-32-545:(OI)(CI)M /T /C")
+                $"{Quote(options.InstallDirectory)} /grant:r *S-1-5-32-545:(WD) /C"),
+            new CommandSpec(
+                "icacls.exe",
+                $"{Quote(Path.Combine(options.InstallDirectory, InstallationConfigurationWriter.AgentConfigFileName))} /grant:r *S-1-5-32-545:M /C")
         ];
     }
 
