@@ -133,6 +133,7 @@ public static class ServiceCommandBuilder
                     -Direction Inbound `
                     -Protocol Any `
                     -Action Allow `
+                    -Enabled False `
                     -Profile Any | Out-Null
 
                 New-NetFirewallRule `
@@ -142,7 +143,7 @@ public static class ServiceCommandBuilder
                     -Action Allow `
                     -Profile Any | Out-Null
 
-                Write-Output 'sdwan-wireguard 虚拟网卡尚未创建，已先写入 SD-WAN 通用全端口防火墙规则。'
+                Write-Output 'sdwan-wireguard 虚拟网卡尚未创建，已先写入 SD-WAN 通用出站规则；入站规则暂不启用，虚拟网卡创建后再次执行本步骤即绑定到该网卡。'
             }
             """;
 
