@@ -226,8 +226,8 @@ public static class ServiceCommandBuilder
             function Install-WireGuardMsi([string]$path) {
                 Write-Output "正在安装 WireGuard MSI：$path"
                 Remove-Item -LiteralPath $msiLogPath -Force -ErrorAction SilentlyContinue
-                & msiexec.exe /i $path ALLUSERS=1 /qn /norestart /L*v $msiLogPath
-                $exitCode = $LASTEXITCODE
+                $process = Start-Process -FilePath 'msiexec.exe' -ArgumentList @('/i', "`"$path`"", 'ALLUSERS=1', '/qn', '/norestart', '/L*v', "`"$msiLogPath`"") -Wait -PassThru
+                $exitCode = $process.ExitCode
                 if (($exitCode -ne 0) -and ($exitCode -ne 3010)) {
                     throw "WireGuard MSI 安装返回代码：$exitCode。MSI日志：$(Get-MsiLogTail)"
                 }
@@ -236,8 +236,8 @@ public static class ServiceCommandBuilder
             function Repair-WireGuardMsi([string]$path) {
                 Write-Output "正在修复 WireGuard MSI：$path"
                 Remove-Item -LiteralPath $msiLogPath -Force -ErrorAction SilentlyContinue
-                & msiexec.exe /fvamus $path /qn /norestart /L*v $msiLogPath
-                $exitCode = $LASTEXITCODE
+                $process = Start-Process -FilePath 'msiexec.exe' -ArgumentList @('/fvamus', "`"$path`"", '/qn', '/norestart', '/L*v', "`"$msiLogPath`"") -Wait -PassThru
+                $exitCode = $process.ExitCode
                 if (($exitCode -ne 0) -and ($exitCode -ne 3010)) {
                     throw "WireGuard MSI 修复返回代码：$exitCode。MSI日志：$(Get-MsiLogTail)"
                 }
