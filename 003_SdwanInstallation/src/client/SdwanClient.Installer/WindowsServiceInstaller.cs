@@ -147,7 +147,7 @@ public sealed class WindowsServiceInstaller
 
             ReportOptionalTrayStartFailure(progress, result.StandardError, result.StandardOutput);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             ReportOptionalTrayStartFailure(progress, ex.Message, string.Empty);
         }
