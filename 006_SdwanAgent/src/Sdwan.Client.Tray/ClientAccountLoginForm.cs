@@ -94,7 +94,7 @@ internal sealed class ClientAccountLoginForm : Form
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
-                    AccountResponse account = JsonSerializer.Deserialize<AccountResponse>(await response.Content.ReadAsStringAsync(), JsonOptions)!;
+                    AccountResponse account = JsonSerializer.Deserialize<AccountResponse>(await response.Content.ReadAsStringAsync(), JsonOptions) ?? throw new JsonException("服务端返回的账号为空。");
                     ClientAccountConfigUpdater.SaveAccount(_baseDirectory, controllerBaseUrl, account.Username, account.ApiKey);
                     ShowMessage((mode == ClientAccountMode.Login ? "登录成功" : "注册成功") + "，账号 " + account.Username + " 已保存。", MessageBoxIcon.Information);
                     Close();
@@ -116,6 +116,10 @@ internal sealed class ClientAccountLoginForm : Form
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
             ShowMessage("无法连接服务端 " + controllerBaseUrl + "，请检查网络后重试。", MessageBoxIcon.Error);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            ShowMessage("账号保存失败：" + exception.Message, MessageBoxIcon.Error);
         }
 
         _submitButton.Enabled = true;

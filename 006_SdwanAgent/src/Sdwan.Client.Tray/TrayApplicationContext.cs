@@ -179,7 +179,16 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private void LogoutAccount()
     {
-        ClientAccountConfigUpdater.ClearAccount(AppContext.BaseDirectory);
+        try
+        {
+            ClientAccountConfigUpdater.ClearAccount(AppContext.BaseDirectory);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show("退出登录失败：" + exception.Message, "SD-WAN", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+
         CloseClientConsoleForms();
         _notifyIcon.ShowBalloonTip(2500, "SD-WAN", "已退出登录，请重新输入用户名和密码。", ToolTipIcon.Info);
         OpenAccountLoginForm();
