@@ -1,3 +1,5 @@
+using Sdwan.Shared.Configuration;
+
 namespace Sdwan.Tray;
 
 internal sealed class TrayApplicationContext : ApplicationContext
@@ -281,6 +283,6 @@ public static class TrayNavigation
 
     private static string NormalizeBaseUrl(string? controllerBaseUrl)
     {
-        return string.IsNullOrWhiteSpace(controllerBaseUrl) ? "http://203.0.113.10:5088" : controllerBaseUrl.TrimEnd('/');
+        return string.IsNullOrWhiteSpace(controllerBaseUrl) ? DefaultControllerEndpoint.PublicBaseUrl : controllerBaseUrl.TrimEnd('/');
     }
 }

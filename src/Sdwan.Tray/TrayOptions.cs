@@ -1,10 +1,11 @@
 using System.Text.Json;
+using Sdwan.Shared.Configuration;
 
 namespace Sdwan.Tray;
 
 internal sealed class TrayOptions
 {
-    public string ControllerBaseUrl { get; set; } = "http://203.0.113.10:5088";
+    public string ControllerBaseUrl { get; set; } = DefaultControllerEndpoint.PublicBaseUrl;
 
     public static TrayOptions Load(string baseDirectory, string[] args)
     {
@@ -29,7 +30,7 @@ internal sealed class TrayOptions
 
         if (string.IsNullOrWhiteSpace(options.ControllerBaseUrl))
         {
-            options.ControllerBaseUrl = "http://203.0.113.10:5088";
+            options.ControllerBaseUrl = DefaultControllerEndpoint.PublicBaseUrl;
         }
 
         return options;

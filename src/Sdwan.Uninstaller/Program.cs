@@ -32,10 +32,10 @@ internal static class Program
                 args,
                 workingDirectory));
         }
-        catch (Win32Exception exception) when (exception.NativeErrorCode == 1223)
+        catch (Win32Exception exception) when (exception.NativeErrorCode == InstallerElevation.UserCancelledElevationErrorCode)
         {
             MessageBox.Show(
-                "安装需要管理员权限。刚才的 Windows 管理员授权未被允许，安装未执行；请重新运行安装器，看到管理员授权提示时点击“是”。",
+                InstallerElevation.ElevationCancelledMessage,
                 "SD-WAN 卸载清理",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);
