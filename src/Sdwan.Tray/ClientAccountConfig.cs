@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Sdwan.Tray;
@@ -31,7 +32,7 @@ public static class ClientAccountConfigReader
         {
             return JsonNode.Parse(File.ReadAllText(Path.Combine(baseDirectory, FileName))) as JsonObject ?? new JsonObject();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
             return new JsonObject();
         }
@@ -73,6 +74,6 @@ public static class ClientAccountConfigUpdater
 
     private static void Write(string baseDirectory, JsonObject root)
     {
-        File.WriteAllText(Path.Combine(baseDirectory, ClientAccountConfigReader.FileName), root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(baseDirectory, ClientAccountConfigReader.FileName), root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -23,7 +23,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _openLoginEvent = openLoginEvent;
         _notifyIcon = new NotifyIcon
         {
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? System.Drawing.SystemIcons.Application,
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application,
             Text = "SD-WAN Agent",
             Visible = true,
             ContextMenuStrip = BuildMenu()
